@@ -1,5 +1,6 @@
 using CORE;
 using CORE.Encryption;
+using CORE.Repositories;
 using LWP.Business;
 using Newtonsoft.Json.Linq;
 using Polly;

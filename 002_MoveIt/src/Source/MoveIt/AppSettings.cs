@@ -1,4 +1,3 @@
-using CORE.Configuration;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace DorveTia.SyncSide

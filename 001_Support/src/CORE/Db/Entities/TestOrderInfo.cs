@@ -1,0 +1,6 @@
+namespace CORE.Db.Entities
+{
+    public class TestOrderInfo
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace CORE.Interfaces
+{
+    public interface ILogManager
+    {
+    }
+}

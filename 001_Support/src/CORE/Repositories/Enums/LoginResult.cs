@@ -1,0 +1,8 @@
+namespace CORE.Repositories.Enums
+{
+    public enum LoginResult
+    {
+        Success,
+        Failed
+    }
+}

@@ -1,0 +1,6 @@
+namespace CORE.Repositories
+{
+    public class RepositoryListing
+    {
+    }
+}

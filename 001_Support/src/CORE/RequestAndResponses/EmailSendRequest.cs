@@ -1,0 +1,8 @@
+using LWP.Business.Entity;
+
+namespace CORE.RequestAndResponses
+{
+    public class EmailSendRequest : EmailItem
+    {
+    }
+}

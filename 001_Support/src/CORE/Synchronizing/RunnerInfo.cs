@@ -1,0 +1,6 @@
+namespace CORE.Synchronizing
+{
+    public class RunnerInfo
+    {
+    }
+}

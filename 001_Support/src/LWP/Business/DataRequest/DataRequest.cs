@@ -1,0 +1,6 @@
+namespace LWP.Business.DataRequest
+{
+    public class DataRequest
+    {
+    }
+}

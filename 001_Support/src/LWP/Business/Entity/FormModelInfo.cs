@@ -1,0 +1,6 @@
+namespace LWP.Business.Entity
+{
+    public class FormModelInfo
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace LWP.Business.Entity
+{
+    public class UserInfo
+    {
+        public string UserName { get; set; }
+    }
+}

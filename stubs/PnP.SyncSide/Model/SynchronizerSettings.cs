@@ -1,0 +1,7 @@
+//Stand-in for the sync service's plug-in SDK: the service that loads the plug-in is a host program and is not rebuilt.
+namespace PnP.SyncSide.Model
+{
+    public class SynchronizerSettings
+    {
+    }
+}
