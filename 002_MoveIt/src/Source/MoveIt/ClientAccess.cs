@@ -24,6 +24,7 @@ namespace DorveTia.SyncSide
         private bool _isRunning;
         private DateTime OfflineStart;
         private DateTime LastNotifidied;
+        private System.Threading.Timer _pollTimer;
 
         private AppSettings Settings
         {
@@ -45,11 +46,12 @@ namespace DorveTia.SyncSide
 
         public bool CanProcessRecord(DataRow row, object item) => true;
 
-        private bool IsExternal = true;
+        private bool IsExternal => Settings.IsExternal;
 
         public ClientAccess()
         {
 			DataAccess = new MoveItDataAccess(Settings.MoveItAddress, Settings.MoveItUser, Settings.MoveItPassword);
+			SetupTimer();
 		}
 
         public MessageResponse IsOnline()
@@ -385,6 +387,7 @@ namespace DorveTia.SyncSide
             //Each x minutes
             var tcb = new TimerCallback(TimerFunctions);
             var t = new System.Threading.Timer(tcb);
+            _pollTimer = t;
             var ts = new TimeSpan(0, Settings.MoveItPollTimerInMinutes, 0);
             t.Change(ts, new TimeSpan(0, Settings.MoveItPollTimerInMinutes, 0));
         }

@@ -56,6 +56,8 @@ namespace DorveTia.SyncSide
                 string origPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
                 if (origPath.StartsWith("file:\\"))
                     origPath = origPath.Substring(6);
+                else if (origPath.StartsWith("file:/"))
+                    origPath = origPath.Substring(5);
 
                 return origPath;
             }
