@@ -88,7 +88,7 @@ namespace Tests
         public void WritingUniqueValuesAndDeleting()
         {
             var core = Connect();
-            Assert.Equal("d-1", core.DirectUpsert("Device", new JObject { ["key"] = "d-1", ["code"] = "X1" })["key"].ToString());
+            Assert.Equal("C-d1", core.DirectUpsert("Device", new JObject { ["key"] = "d-1", ["code"] = "X1", ["clientKey"] = "C-d1" })["limsKey"].ToString());
             core.EntityUpdate("Device", new JObject { ["key"] = "d-1", ["code"] = "X2" });
             Assert.Equal("X2", core.Get("Device", "d-1")["code"].ToString());
 

@@ -82,7 +82,13 @@ namespace Tests
             Common.Settings.Node = "9999";
             var refused = synchronizer.DataAccess.SubmitNewOrder(order, order);
             Assert.False(refused.IsGood);
-            Assert.Empty(Directory.GetFiles(Common.OutboxLocation));
+            Assert.Single(Directory.GetFiles(Common.OutboxLocation));
+
+            //The refused journal waits in the Outbox for the poll
+            Common.Settings.Node = StandIns.MoveItFolder;
+            standIns.MoveItStore.Files.Clear();
+            new ClientAccess();
+            Assert.Equal("to-7", Decrypt(Assert.Single(MoveItFiles).Bytes).CoreKey);
         }
 
         [Fact]

@@ -191,7 +191,7 @@ namespace DorveTia.SyncSide
                 this.Settings.RefreshToken = null;
                 this.Settings.Token = null;
                 Login();
-
+                if (_isLoggedIn) return;
 
                 var E = HandleException(ex);
                 throw new CORE.Exceptions.ClientOfflineException("[Login] - " + E.Message, E);

@@ -70,7 +70,7 @@ namespace DorveTia.SyncSide
                 {
                     var id = item.Get("id").Value<string>();
                     var bytes = Connector.DownloadFile($"folders/{node}/files/{id}/download").GetAwaiter().GetResult();
-                    File.WriteAllBytes(Path.Combine(location, item.Get("name").Value<string>()), bytes);
+                    File.WriteAllBytes(Path.Combine(location, Path.GetFileName(item.Get("name").Value<string>())), bytes);
                     Connector.DeleteAsync($"files/{id}").GetAwaiter().GetResult();
                 }
 

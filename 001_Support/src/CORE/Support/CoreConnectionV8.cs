@@ -769,7 +769,7 @@ namespace CORE.Support
                 var jo = JObject.FromObject(item);
                 ConvertToOldCore(repoName, jo);
                 var url = $"Entity/{repoName}/";
-                JObject serviceResult = CoreConnector.PostAsync<JObject>(url, item).GetAwaiter().GetResult();
+                JObject serviceResult = CoreConnector.PostAsync<JObject>(url, jo).GetAwaiter().GetResult();
                 if (serviceResult == null) throw new Exception("Error Updating the item, nothing was returned from the CORE.");
                 return serviceResult;
             }

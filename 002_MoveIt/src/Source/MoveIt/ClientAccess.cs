@@ -272,6 +272,7 @@ namespace DorveTia.SyncSide
         {
             var j = new JournalRecord();
             string fileName = string.Empty;
+            bool uploaded = false;
             try
             {
                 j.CoreKey = fullModel["key"].ToString();
@@ -291,7 +292,9 @@ namespace DorveTia.SyncSide
                 var x = this.EncryptKeys;
 
                 AESHMAC512.SaveEncryptedFile(fileName, data, x[0], x[1]);
-                return DataAccess.UploadFile(fileName, Settings.Node);
+                var response = DataAccess.UploadFile(fileName, Settings.Node);
+                uploaded = response.IsGood;
+                return response;
             }
             catch (Exception ex)
             {
@@ -300,7 +303,8 @@ namespace DorveTia.SyncSide
             }
             finally
             {
-                if (!string.IsNullOrEmpty(fileName))
+                //A journal that was not uploaded stays in the Outbox, for the poll's UploadJournals to send
+                if (uploaded && !string.IsNullOrEmpty(fileName))
                     if (File.Exists(fileName))
                     {
                         try
