@@ -23,7 +23,7 @@ namespace DorveTia.SyncSide
         private List<byte[]> KEYS;
         private bool _isRunning;
         private DateTime OfflineStart;
-        private DateTime LastNotifidied;
+        private DateTime LastNotified;
         private System.Threading.Timer _pollTimer;
 
         private AppSettings Settings
@@ -337,15 +337,15 @@ namespace DorveTia.SyncSide
                     if(this.OfflineStart == DateTime.MinValue)
                     {
                         this.OfflineStart = DateTime.Now;
-                        this.LastNotifidied = DateTime.Now.AddMinutes(-40);
+                        this.LastNotified = DateTime.Now.AddMinutes(-40);
                     }
 
-                    if(this.LastNotifidied.AddMinutes(30) < DateTime.Now)
+                    if(this.LastNotified.AddMinutes(30) < DateTime.Now)
                     {
                         var message = "MoveIT filesystem is offline!  LimsConnect could not get a connection.\nOffline Start: " + this.OfflineStart.ToString();
                         Common.Logger.LogError(message);
                         this.InformLabPersonal(message);
-                        this.LastNotifidied = DateTime.Now.AddMinutes(30);
+                        this.LastNotified = DateTime.Now.AddMinutes(30);
                     }
                     
                     return;
@@ -362,7 +362,7 @@ namespace DorveTia.SyncSide
                         Common.Logger.LogEvent(message);
 
                         this.OfflineStart = DateTime.MinValue;
-                        this.LastNotifidied = DateTime.MinValue;
+                        this.LastNotified = DateTime.MinValue;
 
                         this.InformLabPersonal(message);
                     }

@@ -330,9 +330,9 @@ namespace CORE.Support
             JObject memberInfo = Get(repoName, key);
             if (memberInfo == null) return;
             
-            string rpg = Path.Combine(AppPath, "Deletions");
-            if (!Directory.Exists(rpg)) Directory.CreateDirectory(rpg);
-            string fp = Path.Combine(rpg, $"{repoName}.{key}.Deleted.json");
+            string deletionsFolder = Path.Combine(AppPath, "Deletions");
+            if (!Directory.Exists(deletionsFolder)) Directory.CreateDirectory(deletionsFolder);
+            string fp = Path.Combine(deletionsFolder, $"{repoName}.{key}.Deleted.json");
             JSON.DumpToFile(fp, memberInfo);
 
             string result = CoreConnector.Delete($"Entity/{repoName}/{key}");
@@ -377,9 +377,9 @@ namespace CORE.Support
                 if (UseEncForUpdates)
                 {
                     string jsonString = JSON.Serialize(ConvertToSyncRecord(journal));
-                    var jsonOBytes = System.Text.Encoding.UTF8.GetBytes(jsonString);
-                    var propEncokd = Convert.ToBase64String(jsonOBytes);
-                    serviceResponse = CoreConnector.PutAsync("LimsConnect/FromClientEnc", propEncokd).GetAwaiter().GetResult();
+                    var jsonBytes = System.Text.Encoding.UTF8.GetBytes(jsonString);
+                    var encodedJson = Convert.ToBase64String(jsonBytes);
+                    serviceResponse = CoreConnector.PutAsync("LimsConnect/FromClientEnc", encodedJson).GetAwaiter().GetResult();
                 }
                 else
                 {
@@ -473,8 +473,8 @@ namespace CORE.Support
             }
             catch (Exception ex)
             {
-                var rexut = HandleException(ex);                
-                if (rexut is CoreOfflineException) throw;
+                var handledException = HandleException(ex);                
+                if (handledException is CoreOfflineException) throw;
                 return false;
             }
         }
@@ -557,15 +557,15 @@ namespace CORE.Support
 
         public virtual string RunControllerGetMethod(string controllerName, string method, List<string> parameters)
         {
-            var convg = $"{controllerName}/{method}";
+            var url = $"{controllerName}/{method}";
             if (parameters != null)
             {
                 foreach (var p in parameters)
                 {
-                    convg = $"{convg}/{p}";
+                    url = $"{url}/{p}";
                 }
             }
-            var response = CoreConnector.GetAsync(convg).GetAwaiter().GetResult();
+            var response = CoreConnector.GetAsync(url).GetAwaiter().GetResult();
             return response;
         }
 
@@ -800,10 +800,10 @@ namespace CORE.Support
                 else
                 {
                     var rv = JSON.Serialize(postData);
-                    var jsonOBytes = System.Text.Encoding.UTF8.GetBytes(rv);
-                    var propEncokd = Convert.ToBase64String(jsonOBytes);
+                    var jsonBytes = System.Text.Encoding.UTF8.GetBytes(rv);
+                    var encodedJson = Convert.ToBase64String(jsonBytes);
                     var url = "LimsConnect/UpsertEnc";
-                    res = CoreConnector.PostAsync<JObject>(url, propEncokd).GetAwaiter().GetResult();
+                    res = CoreConnector.PostAsync<JObject>(url, encodedJson).GetAwaiter().GetResult();
                 }
                 if (res == null) throw new Exception("Error Updating the item, nothing was returned from the CORE.");
                 return res;
@@ -832,7 +832,7 @@ namespace CORE.Support
             //check the first letter of the properyName
             var firstLetter = propertyName.Substring(0, 1);
             bool upperCamel = false;
-            string prox = propertyName;
+            string casedPropertyName = propertyName;
             if (objectToupdate.ContainsKey("Key"))
             {
                 upperCamel = true;
@@ -850,14 +850,14 @@ namespace CORE.Support
             }
             if (upperCamel)
             {
-                prox = firstLetter.ToUpper() + propertyName.Substring(1);
+                casedPropertyName = firstLetter.ToUpper() + propertyName.Substring(1);
             }
             else
             {
-                prox = firstLetter.ToLower() + propertyName.Substring(1);
+                casedPropertyName = firstLetter.ToLower() + propertyName.Substring(1);
             }
-            if (objectToupdate.ContainsKey(prox)) objectToupdate[prox] = value;
-            else objectToupdate.Add(prox, value);
+            if (objectToupdate.ContainsKey(casedPropertyName)) objectToupdate[casedPropertyName] = value;
+            else objectToupdate.Add(casedPropertyName, value);
         }
 
 
@@ -866,12 +866,12 @@ namespace CORE.Support
             var clientKey = jo.Get("clientKey");
             if (clientKey != null)
             {
-                var cklakey = clientKey.Value<string>();
-                if (jo.Get("limsKey") != null) jo["limsKey"] = cklakey;
+                var clientKeyValue = clientKey.Value<string>();
+                if (jo.Get("limsKey") != null) jo["limsKey"] = clientKeyValue;
                 else {
                     if (!jo.ContainsKey("limsKey"))
-                        jo.Add("limsKey", cklakey);
-                    else jo["limsKey"] = cklakey;
+                        jo.Add("limsKey", clientKeyValue);
+                    else jo["limsKey"] = clientKeyValue;
                 }
             }
 
@@ -1015,8 +1015,8 @@ namespace CORE.Support
             catch (Exception ex)
             {
                 ResetLogin();
-                var xex = HandleException(ex);
-                throw new CoreOfflineException("[Login] - " + xex.Message, xex);
+                var handledException = HandleException(ex);
+                throw new CoreOfflineException("[Login] - " + handledException.Message, handledException);
             }
         }
 
