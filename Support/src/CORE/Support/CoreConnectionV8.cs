@@ -106,9 +106,7 @@ namespace CORE.Support
         public virtual JObject FirstOrDefault(string repoName, string fieldName, object value)
         {
             var filter = new QueryFieldFilterInfo { FieldName = fieldName, Values = new List<object> { value } };
-            var query = FirstOrDefault(repoName, new List<QueryFieldFilterInfo> { filter });
-            if (query == null) return null;
-            return query;
+            return FirstOrDefault(repoName, new List<QueryFieldFilterInfo> { filter });
         }
 
         public virtual JObject FirstOrDefault(string repoName, List<QueryFieldFilterInfo> filters)
@@ -335,14 +333,14 @@ namespace CORE.Support
             string fp = Path.Combine(deletionsFolder, $"{repoName}.{key}.Deleted.json");
             JSON.DumpToFile(fp, memberInfo);
 
-            string result = CoreConnector.Delete($"Entity/{repoName}/{key}");
+            CoreConnector.Delete($"Entity/{repoName}/{key}");
         }
 
         public virtual void SendEmail(EmailSendRequest email)
         {
             if (!IsOnline(false)) return;
             try {
-                string emailResult = CoreConnector.PutAsync("LimsConnect/SendEmail", email).GetAwaiter().GetResult();
+                CoreConnector.PutAsync("LimsConnect/SendEmail", email).GetAwaiter().GetResult();
             }
             catch {/* ignored */}
         }
@@ -362,7 +360,7 @@ namespace CORE.Support
         {
             if (!IsOnline(false)) return;
             try {
-                var emailResult = CoreConnector.PostAsync("LimsConnect/RecordError", email);
+                CoreConnector.PostAsync("LimsConnect/RecordError", email);
                 return;
             }
             catch (Exception ex) { throw HandleException(ex); }
@@ -468,7 +466,7 @@ namespace CORE.Support
             IsOnline(true);
             try
             {
-                var response = CoreConnector.PutAsync("LimsConnect/ArchiveJournal", serviceJournalKey).GetAwaiter().GetResult();
+                CoreConnector.PutAsync("LimsConnect/ArchiveJournal", serviceJournalKey).GetAwaiter().GetResult();
                 return true;
             }
             catch (Exception ex)
@@ -484,7 +482,7 @@ namespace CORE.Support
             if (!IsOnline(true)) return;
             try
             {
-                var response = CoreConnector.GetAsync("LimsConnect/ProcessNotifications");
+                CoreConnector.GetAsync("LimsConnect/ProcessNotifications");
             }
             catch
             {
@@ -512,7 +510,7 @@ namespace CORE.Support
         {
             if (!IsOnline(true)) return;
             try {
-                var response = CoreConnector.GetAsync("LimsConnect/CleanUp");
+                CoreConnector.GetAsync("LimsConnect/CleanUp");
             }
             catch (Exception ex) {
                 throw HandleException(ex);
@@ -736,7 +734,7 @@ namespace CORE.Support
                     {"SyncFileLocation", info.RepoName}
                 };
                 var url = "LimsConnect/UpsertClientKey";
-                var apiresult = CoreConnector.PutAsync(url, postData).GetAwaiter().GetResult();
+                CoreConnector.PutAsync(url, postData).GetAwaiter().GetResult();
                 return true;
             }
             catch (Exception ex) { throw HandleException(ex); }
@@ -794,7 +792,6 @@ namespace CORE.Support
                 JObject res = null;
                 if (!UseEncForUpdates) {
                     var url = "LimsConnect/Upsert";
-                    var rv = JSON.Serialize(postData);
                     res = CoreConnector.PostAsync<JObject>(url, postData).GetAwaiter().GetResult();                
                 }
                 else
@@ -899,7 +896,7 @@ namespace CORE.Support
             try
             {
                 IsOnline(false);
-                var response = CoreConnector.PostAsync("LimsConnect/RestartService", null).GetAwaiter().GetResult();
+                CoreConnector.PostAsync("LimsConnect/RestartService", null).GetAwaiter().GetResult();
             }
             catch (Exception ex) { throw HandleException(ex); }
         }
