@@ -139,9 +139,9 @@ namespace DorveTia.SyncSide
                 LoginInfo.Add("password", p);
                 LoginInfo.Add("grant_type", "password");
 
-                var ss = PostBase("token", LoginInfo, PostContentType.FormUrlData);
-                var resstr = ss.GetAwaiter().GetResult();
-                var res = JObject.Parse(resstr);
+                var tokenTask = PostBase("token", LoginInfo, PostContentType.FormUrlData);
+                var tokenJson = tokenTask.GetAwaiter().GetResult();
+                var res = JObject.Parse(tokenJson);
                 if (res.Get("access_token").Value<string>().Length > 4)
                 {
                     Settings.Token = res.Get("access_token").Value<string>();
